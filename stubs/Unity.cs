@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: a scene of game objects, its frame, and the services that the plug-in calls.
+// Stand-in for the Unity engine: a scene of game objects, its frame, and the services the plug-in calls.
 using System.Collections;
 using System.Reflection;
 

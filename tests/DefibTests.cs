@@ -138,7 +138,8 @@ public class DefibTests
         Assert.Contains("1 uses left", Play(host, "x", "use"));
         Assert.Contains("player 1: alive", Play(host, "die 1", "use"));
         Assert.Contains("player 1: dead", Play(host, "die 1", "use"));
-        Assert.Contains("player 1: alive", Play(host, "land", "use"));
+        // Refilled once, on landing.
+        Assert.Contains("0 uses left\nplayer 1: alive", Play(host, "land", "use"));
 
         host = Start("Defibrillator requires battery = true");
         Assert.Contains("player 1: alive", Play(host, "x", "die 1", "use"));
