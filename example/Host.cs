@@ -46,7 +46,7 @@ public class Host
         Scene.Frame();
     }
 
-    // Plays a command and a second of frames; tells the messages sent and each player's state.
+    // A command and a second of frames; tells the messages sent and each player's state.
     public string Run(string line)
     {
         var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -69,7 +69,7 @@ public class Host
                     Messages.Receive(a[2], ulong.Parse(a[1]), w.ToArray());
                     break;
                 case "spawn":
-                    // Netcode's part here: a copy of the registered prefab under the server's id.
+                    // Netcode's part: the prefab, under the server's id.
                     var no = UnityEngine.Object.Instantiate(NetworkPrefabs.prefabs.Last(), default, default, Round.propsContainer).GetComponent<NetworkObject>();
                     (no.NetworkObjectId, no.OwnerClientId) = (ulong.Parse(a[1]), ulong.Parse(a[2]));
                     NetworkManager.Singleton.SpawnManager.SpawnedObjects[no.NetworkObjectId] = no;
@@ -96,7 +96,7 @@ public class Host
 
     private static string Name(GrabbableObject? o) => o is DefibrillatorScript ? "defibrillator" : o?.gameObject.name ?? "nothing";
 
-    // As the game kills a player: the body lies where the player stood, and what the player held falls.
+    // As the game kills: the body lies where the player stood, and held items fall.
     private void Die(PlayerControllerB p, string? how)
     {
         (p.isPlayerDead, p.isPlayerControlled, p.health, Round.livingPlayers) = (true, false, 0, Round.livingPlayers - 1);

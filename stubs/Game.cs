@@ -65,7 +65,7 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
     public Battery insertedBattery;
 
-    // propColliders stay null until Start, as in the game; an item starts with a full battery.
+    // propColliders stay null until Start, as in the game.
     public virtual void Start() => (propColliders, insertedBattery) = (new Collider[0], new Battery());
     public virtual void Update() { }
     public void EnablePhysics(bool enable) { }

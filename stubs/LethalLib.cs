@@ -15,5 +15,4 @@ public static class Items
     public static void RegisterItem(Item item) => items.Add(item);
 }
 
-// The stand-in engine has no audio mixer to fix.
 public static class Utilities { public static void FixMixerGroups(GameObject prefab) { } }

@@ -25,7 +25,7 @@ public class CustomMessagingManager
 
     public void RegisterNamedMessageHandler(string name, Action<ulong, FastBufferReader> handler) => handlers[name] = handler;
     public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer) => outbox.Add((name, clientId, writer.ToArray()));
-    // A message that arrives; one with no handler is dropped.
+    // An incoming message; unhandled ones are dropped.
     public void Receive(string name, ulong sender, byte[] payload) => handlers.GetValueOrDefault(name)?.Invoke(sender, new FastBufferReader(payload));
 }
 

@@ -95,7 +95,7 @@ public class AssetBundle
 
 public class AudioClip : Object { }
 public enum AudioType { MPEG }
-// There is no sound device, so playing a clip prints its name.
+// No sound device: it prints the clip's name.
 public class AudioSource { public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => Console.WriteLine("[sound] " + clip.name); }
 
 public class Animator

@@ -3,14 +3,14 @@ using StandaloneDefibrillator.Example;
 using UnityEngine;
 using Xunit;
 
-// The tests share the network singleton, the scene, Harmony's patches and the plug-in.
+// The tests share one game.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace StandaloneDefibrillator.Tests;
 
 public class DefibTests
 {
-    // A new game with these settings; the clock runs on past the last game's 2-second cooldown.
+    // A new game with these settings, past the last one's cooldown.
     private static Host Start(string settings = "", bool client = false)
     {
         Directory.CreateDirectory("BepInEx/config");
@@ -19,7 +19,7 @@ public class DefibTests
         return new Host(client);
     }
 
-    // Plays the commands; gives the last one's report, or the messages that it sent.
+    // The last command's report, or the messages it sent.
     private static string Play(Host host, params string[] lines) => lines.Aggregate("", (_, line) => host.Run(line));
     private static string Sent(Host host, params string[] lines) =>
         string.Join("\n", Play(host, lines).Split('\n').Where(l => l.StartsWith("sent")).Select(l => l.Replace("sent StandaloneDefib.", "")));
@@ -41,7 +41,7 @@ public class DefibTests
     [Fact]
     public void WithoutTheBundleNothingIsRegisteredAndWithoutTheSoundOnlyTheSoundIsLost()
     {
-        // The tests run beside the plug-in's dll, where it looks for both files.
+        // The plug-in looks beside its dll.
         int registered = Items.items.Count + 1;
         DefibrillatorScript.ChargeUpClip = null;
         File.Move("defibchargeup.mp3", "sound.off");
@@ -65,6 +65,7 @@ public class DefibTests
         Assert.True(p.currentlyHeldObjectServer is DefibrillatorScript { NetworkObject.OwnerClientId: 0 } && flashlight.isPocketed);
         Assert.Equal("UnequipFx to 1: 00000000\nUnequipFx to 2: 00000000", Sent(host, "x"));
         Assert.Same(flashlight, p.currentlyHeldObjectServer);
+        Assert.StartsWith("Equip to 1: 0000000004", Sent(host, "wait 1", "x")); // the same one again
         Assert.Equal("", Sent(host, "die 0", "x")); // a dead player's press
     }
 
@@ -88,7 +89,7 @@ public class DefibTests
         Assert.Equal("", Sent(host, "x")); // within the 2-second cooldown
         Assert.Contains("player 1: alive, in hand defibrillator", Play(host, "recv 0 StandaloneDefib.Equip 1 4", "spawn 4 1"));
         Assert.Equal("Unequip to 0: ", Sent(host, "x"));
-        // Player 1's is put away; player 2's object did not spawn within 3 seconds, so it was given up.
+        // Player 2's object did not spawn within 3 seconds, so it was given up.
         Assert.Contains("player 1: alive, in hand flashlight, slot 0 flashlight\nplayer 2: alive, in hand flashlight",
             Play(host, "recv 0 StandaloneDefib.Equip 2 9", "wait 1", "spawn 9 2"));
         Assert.Contains("player 2: alive, in hand defibrillator", Play(host, "recv 0 StandaloneDefib.Equip 2 5", "spawn 5 2"));

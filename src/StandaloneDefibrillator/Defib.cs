@@ -120,10 +120,16 @@ internal static class Defib
         if (p.isPlayerDead || HoldingDefib(p))
             return;
 
-        var defib = UnityEngine.Object.Instantiate(item.spawnPrefab, p.transform.position + Vector3.up,
-            Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<DefibrillatorScript>();
-        defib.fallTime = 0f;
-        defib.NetworkObject.SpawnWithOwnership(sender);
+        // The player's pocketed defib comes back, so presses don't leave more spawned.
+        var defib = Net.SpawnManager.SpawnedObjects.Values.Select(o => o.GetComponent<DefibrillatorScript>())
+            .FirstOrDefault(d => d != null && d.playerHeldBy == p);
+        if (defib == null)
+        {
+            defib = UnityEngine.Object.Instantiate(item.spawnPrefab, p.transform.position + Vector3.up,
+                Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<DefibrillatorScript>();
+            defib.fallTime = 0f;
+            defib.NetworkObject.SpawnWithOwnership(sender);
+        }
         ulong id = defib.NetworkObjectId;
 
         Equip(index, id);

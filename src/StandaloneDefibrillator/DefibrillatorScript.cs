@@ -57,7 +57,7 @@ public class DefibrillatorScript : GrabbableObject
             (insertedBattery.charge, insertedBattery.empty) = (0f, true);
     }
 
-    // Decapitated or head-popped bodies and players snipped in half stay dead under the perma-death rule.
+    // Headless and snipped bodies stay dead under the perma-death rule.
     private static bool PermaDead(PlayerControllerB p) =>
         Cfg.PermaDeathRule.Value && (p.deadBody.detachedHead || p.causeOfDeath == CauseOfDeath.Snipping);
 }
