@@ -11,7 +11,7 @@ public class Object
     public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
     {
         var copy = new GameObject { name = original.name };
-        (copy.transform.position, copy.transform.parent) = (position, parent);
+        copy.transform.position = position;
         original.components.ForEach(c => copy.Add((Component)c.MemberwiseClone()));
         return copy;
     }
@@ -72,7 +72,7 @@ public static class Scene
     }
 }
 
-public class Transform { public Vector3 position; public Transform parent; }
+public class Transform { public Vector3 position; }
 
 public struct Vector3
 {
