@@ -71,7 +71,6 @@ public class GrabbableObject : NetworkBehaviour
     public void EnablePhysics(bool enable) { }
     public virtual void EquipItem() => isPocketed = false;
     public virtual void PocketItem() => isPocketed = true;
-    // The game's item use, which reaches the item on every peer.
     public void UseItemOnClient(bool buttonDown = true) => ItemActivate(true, buttonDown);
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 }

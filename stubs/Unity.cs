@@ -25,7 +25,7 @@ public class GameObject : Object
     internal readonly List<Component> components = new();
 
     public GameObject() => Scene.objects.Add(this);
-    // A prefab, as an asset hands it out: not in the scene, so its scripts never run.
+    // A prefab: not in the scene, so its scripts never run.
     internal GameObject(bool prefab) { }
 
     internal T Add<T>(T c) where T : Component

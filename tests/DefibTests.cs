@@ -41,7 +41,6 @@ public class DefibTests
     [Fact]
     public void WithoutTheBundleNothingIsRegisteredAndWithoutTheSoundOnlyTheSoundIsLost()
     {
-        // The plug-in looks beside its dll.
         int registered = Items.items.Count + 1;
         DefibrillatorScript.ChargeUpClip = null;
         File.Move("defibchargeup.mp3", "sound.off");
