@@ -10,6 +10,7 @@ public class NetworkManager
     public static NetworkManager Singleton;
     public NetworkManager() => Singleton = this;
     public bool IsServer, IsConnectedClient = true;
+    public const ulong ServerClientId = 0;
     public ulong LocalClientId;
     public List<ulong> ConnectedClientsIds = new();
     public readonly CustomMessagingManager CustomMessagingManager = new();
@@ -25,7 +26,6 @@ public class CustomMessagingManager
 
     public void RegisterNamedMessageHandler(string name, Action<ulong, FastBufferReader> handler) => handlers[name] = handler;
     public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer) => outbox.Add((name, clientId, writer.ToArray()));
-    // An incoming message; unhandled ones are dropped.
     public void Receive(string name, ulong sender, byte[] payload) => handlers.GetValueOrDefault(name)?.Invoke(sender, new FastBufferReader(payload));
 }
 

@@ -49,9 +49,9 @@ internal static class Defib
         {
             Unequip(p);
             if (Net.IsServer)
-                RelayUnequip(0);
+                RelayUnequip(NetworkManager.ServerClientId);
             else
-                Send(MsgUnequip, 0, _ => { });
+                Send(MsgUnequip, NetworkManager.ServerClientId, _ => { });
             return;
         }
 
@@ -61,9 +61,9 @@ internal static class Defib
             return;
         requestedAt = Time.time;
         if (Net.IsServer)
-            ServerSpawn(0);
+            ServerSpawn(NetworkManager.ServerClientId);
         else
-            Send(MsgRequest, 0, _ => { });
+            Send(MsgRequest, NetworkManager.ServerClientId, _ => { });
     }
 
     // Handlers -- registered when the round starts
@@ -104,7 +104,7 @@ internal static class Defib
     private static void SendToClients(string msg, ulong except, Action<FastBufferWriter> write)
     {
         foreach (var id in Net.ConnectedClientsIds)
-            if (id != 0 && id != except)
+            if (id != NetworkManager.ServerClientId && id != except)
                 Send(msg, id, write);
     }
 
@@ -133,7 +133,7 @@ internal static class Defib
         ulong id = defib.NetworkObjectId;
 
         Equip(index, id);
-        SendToClients(MsgEquip, 0, w => { w.WriteValueSafe(index); w.WriteValueSafe(id); });
+        SendToClients(MsgEquip, NetworkManager.ServerClientId, w => { w.WriteValueSafe(index); w.WriteValueSafe(id); });
     }
 
     private static void RelayUnequip(ulong sender)
@@ -142,7 +142,7 @@ internal static class Defib
             return;
         // The host already unequipped itself in LocalTick before calling this with sender 0, so
         // only a remote sender's avatar is unequipped here.
-        if (sender != 0)
+        if (sender != NetworkManager.ServerClientId)
             Unequip(Player(index));
         // The sender is excluded because it already unequipped itself before sending.
         SendToClients(MsgUnequipFx, sender, w => w.WriteValueSafe(index));
